@@ -16,10 +16,26 @@ public class MainFormTests
     static readonly string Data = Path.Combine(Home, "LanbeVan", "App", "Data");
     static readonly string Cfg = Path.Combine(Data, "window.txt");
 
-    public MainFormTests()
+    // Mono's shell execute runs a program found on PATH under the link's own name: one is put there
+    // for each of these links, so handing one to the system browser succeeds and leaves the page.
+    static MainFormTests()
     {
         Environment.SetEnvironmentVariable("XDG_DATA_HOME", Home);
+        string bin = Path.Combine(Home, "bin");
+        foreach (var link in new[] { "https://Mapi.ALIPAY.com/pay", "alipays://platformapi/startapp", "https://example.com/page" })
+        {
+            string program = Path.Combine(bin, link);
+            Directory.CreateDirectory(Path.GetDirectoryName(program));
+            File.WriteAllText(program, "#!/bin/sh\n");
+            Process.Start("chmod", "+x " + program).WaitForExit();
+        }
+        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
+    }
+
+    public MainFormTests()
+    {
         if (Directory.Exists(Data)) Directory.Delete(Data, true);
+        Directory.CreateDirectory(Data);
     }
 
     static Form NewForm()
@@ -58,9 +74,8 @@ public class MainFormTests
         }
     }
 
-    // Mono's shell execute runs a program found on PATH under the link's own name: the test puts
-    // one there for each link but the unopened one, so a link handed to the system browser leaves
-    // the page as it was, and the unopened one falls to the code's catch, which loads it in the view.
+    // The unopened link has no program on PATH, so the system browser's part fails and the code's
+    // catch loads it in the view.
     [Theory]
     [InlineData("https://Mapi.ALIPAY.com/pay", false)]
     [InlineData("http://alipay.example/unopened", true)]
@@ -68,15 +83,6 @@ public class MainFormTests
     [InlineData("https://example.com/page", true)]
     public void PopupsAreHandledAndOnlyWebAlipayLinksGoToTheSystemBrowser(string uri, bool replacesPage)
     {
-        string bin = Path.Combine(Home, "bin");
-        foreach (var link in new[] { "https://Mapi.ALIPAY.com/pay", "alipays://platformapi/startapp", "https://example.com/page" })
-        {
-            string program = Path.Combine(bin, link);
-            Directory.CreateDirectory(Path.GetDirectoryName(program));
-            File.WriteAllText(program, "#!/bin/sh\n");
-            Process.Start("chmod", "+x " + program).WaitForExit();
-        }
-        Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
         using (var f = NewForm())
         {
             f.Show();
@@ -88,7 +94,6 @@ public class MainFormTests
     [Fact]
     public void SavedBoundsAreRestored()
     {
-        Directory.CreateDirectory(Data);
         File.WriteAllText(Cfg, "10,20,401,301");
         using (var f = NewForm())
             Assert.Equal(new Rectangle(10, 20, 401, 301), f.Bounds);
@@ -102,7 +107,6 @@ public class MainFormTests
     [InlineData("10,20,800,300")]
     public void OtherwiseTheWindowIsCentredAtMostOfTheWorkingArea(string saved)
     {
-        Directory.CreateDirectory(Data);
         if (saved != null) File.WriteAllText(Cfg, saved);
         var wa = Screen.PrimaryScreen.WorkingArea;
         using (var f = NewForm())
