@@ -139,8 +139,9 @@ class LanbeVanApp
 
         /// <summary>
         /// The saved bounds are used only if the file holds exactly four integers with width over
-        /// 400 and height over 300. Otherwise the window is centred at 92% by 90% of the primary
-        /// working area; for example, 1920x1040 gives 1766x936.
+        /// 400 and height over 300 that overlap a connected screen's working area. Otherwise the
+        /// window is centred at 92% by 90% of the primary working area; for example, 1920x1040
+        /// gives 1766x936.
         /// </summary>
         void LoadBounds()
         {
@@ -153,7 +154,8 @@ class LanbeVanApp
                     {
                         int x, y, w, h;
                         if (int.TryParse(p[0], out x) && int.TryParse(p[1], out y) &&
-                            int.TryParse(p[2], out w) && int.TryParse(p[3], out h) && w > 400 && h > 300)
+                            int.TryParse(p[2], out w) && int.TryParse(p[3], out h) && w > 400 && h > 300 &&
+                            Array.Exists(Screen.AllScreens, sc => sc.WorkingArea.IntersectsWith(new Rectangle(x, y, w, h))))
                         {
                             StartPosition = FormStartPosition.Manual;
                             Bounds = new Rectangle(x, y, w, h);
